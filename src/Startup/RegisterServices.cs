@@ -4,6 +4,7 @@ using GallaTor.Net.Http;
 using GallaTor.Net.Http.Authentication.Jwt;
 using GallaTor.Net.Http.Config;
 using Lordaren.ApiCalls;
+using Lordaren.Core.Security;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -30,6 +31,8 @@ namespace Lordaren.Apps.JobScheduler.Startup
             var services = builder.ApplicationBuilder.Services;
 
             logger.LogInformation("Begin registering 'JobScheduler' services");
+            services.Configure<JobSchedulerSettings>(configuration.GetSection(nameof(JobSchedulerSettings)));
+            services.Configure<SystemSettings>(configuration.GetSection(nameof(SystemSettings)));
 
             #region Adding HttpClients
 
