@@ -59,6 +59,7 @@ namespace Lordaren.Apps.JobScheduler.Tests
             await StartAsync("--SystemSettings:SysUserPassword=faux");
             await UntilAsync(output => Count(output, "Echec 401 suite à l'appel /api/auth/login") >= 2);
 
+            Assert.Contains("Attente de 1 secondes avant une nouvelle tentative de reconnexion", Output);
             Assert.DoesNotContain("Actualisation des programmations", Output);
             lock (_store)
             {
