@@ -172,9 +172,8 @@ namespace Lordaren.Apps.JobScheduler
                 return;
             }
             var nextOccurrence = cronExpr.GetNextOccurrence(nextProg, TimeZoneInfo.Local);
-            // A null occurrence (no further match) compares as false here, so it falls through to
-            // job creation.
-            if (nextOccurrence > DateTimeOffset.Now)
+            // A null occurrence (no further match) queues nothing.
+            if (nextOccurrence == null || nextOccurrence > DateTimeOffset.Now)
             {
                 _logger.LogInformation("Prochaine occurence : {nextProg}", nextOccurrence?.ToCustomString("G"));
                 return;

@@ -34,6 +34,7 @@ namespace Lordaren.Apps.JobScheduler.Tests
         [Fact]
         public async Task DueScheduleQueuesOneJobAndEachOtherBranchLogsItsLine()
         {
+            _store.Schedules.Insert(4, new Schedule(7, "BILAN_ANNUEL", "0 0 0 30 2 *", 2, null, false, false, true));
             await StartAsync();
             await UntilAsync(output => output.Contains("[Schedule=5] Aucune information de contexte"));
 
@@ -49,7 +50,7 @@ namespace Lordaren.Apps.JobScheduler.Tests
             Assert.Contains("[Schedule=2] Arrêt d'évaluation de la programmation pour le type de job 'CALCUL_STOCKS'", output);
             Assert.Contains("[Schedule=3] Prochaine occurence : 01/01/", output);
             Assert.Contains("[Schedule=4] L'instruction Cron '*/5 * * * *' n'est pas valide", output);
-            Assert.Contains("5 programmations de jobs ont été récupérées", output);
+            Assert.Contains("6 programmations de jobs ont été récupérées", output);
             Assert.DoesNotContain("[Schedule=6]", output);
         }
 
