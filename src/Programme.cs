@@ -62,12 +62,12 @@ namespace Lordaren.Apps.JobScheduler
         {
             do
             {
-                var logged = await LoginAsync(onError: onError =>
+                var logged = await LoginAsync(onError: apiError =>
                 {
-                    var problem = onError.Problem;
+                    var problem = apiError.Problem;
                     _logger.LogError("Echec {Status} suite à l'appel {instance}\nTitre : {Title}\n{Details}",
                         problem.Status, problem.Instance,
-                        problem.Title, onError.DetailledMessage);
+                        problem.Title, apiError.DetailledMessage);
                     return;
                 });
                 if (logged)
@@ -135,11 +135,11 @@ namespace Lordaren.Apps.JobScheduler
             var apiClient = NewJwtApiClient();
             // Disposing restores the log context, so the Entete1 prefix only tags this schedule's
             // messages.
-            using var readyContext = LogContext.PushProperty("Entete1", $"[Schedule={schedule.Id.JsId}] ");
+            using var scheduleLogContext = LogContext.PushProperty("Entete1", $"[Schedule={schedule.Id.JsId}] ");
 
             var jobTypeCall = _apiCallBuilder.Process.JobTypes.GetInfoById(schedule.JobTypeId);
-            var responseJ = await apiClient.RequestSingleAsync(jobTypeCall);
-            var info = _mapper.Map<JobTypeInfo>(responseJ.Data);
+            var responseJT = await apiClient.RequestSingleAsync(jobTypeCall);
+            var info = _mapper.Map<JobTypeInfo>(responseJT.Data);
             if (info == null)
             {
                 _logger.LogWarning("Aucune information de contexte n'a été trouvée pour le type de job {JtId}", schedule.JobTypeId.JtId);
@@ -154,14 +154,14 @@ namespace Lordaren.Apps.JobScheduler
 
             // With no job ever created, evaluation starts from this fixed UTC instant, so any past
             // occurrence makes the job due at once.
-            var nextProg = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.FromHours(0));
+            var cronFrom = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.FromHours(0));
             if (info.LastCreatedJobDate != null)
             {
-                nextProg = info.LastCreatedJobDate.Value;
+                cronFrom = info.LastCreatedJobDate.Value;
             }
 
             _logger.LogDebug("Evalution de l'instruction Cron '{Cron}' à partir du {cronFrom}",
-                schedule.Cron, nextProg.ToCustomString("G"));
+                schedule.Cron, cronFrom.ToCustomString("G"));
             // IncludeSeconds expects six fields, seconds first; a five-field expression fails to
             // parse and leaves cronExpr null.
             CronExpression.TryParse(schedule.Cron, CronFormat.IncludeSeconds, out var cronExpr);
@@ -171,7 +171,7 @@ namespace Lordaren.Apps.JobScheduler
                     schedule.Cron);
                 return;
             }
-            var nextOccurrence = cronExpr.GetNextOccurrence(nextProg, TimeZoneInfo.Local);
+            var nextOccurrence = cronExpr.GetNextOccurrence(cronFrom, TimeZoneInfo.Local);
             // A null occurrence (no further match) queues nothing.
             if (nextOccurrence == null || nextOccurrence > DateTimeOffset.Now)
             {
@@ -210,10 +210,10 @@ namespace Lordaren.Apps.JobScheduler
         /// </summary>
         private async Task<bool> LoginAsync(Action<ApiError> onError)
         {
-            var sysAdminSettings = _serviceProvider.GetService<IOptions<SystemSettings>>()!.Value;
+            var systemSettings = _serviceProvider.GetService<IOptions<SystemSettings>>()!.Value;
             var apiClient = NewJwtApiClient();
 
-            var request = new LoginRequest("JSCHEDULER", sysAdminSettings.SysUserLogin, sysAdminSettings.SysUserPassword);
+            var request = new LoginRequest("JSCHEDULER", systemSettings.SysUserLogin, systemSettings.SysUserPassword);
             var success = await apiClient.LogInAsync(_apiCallBuilder.Auth.Login(request), onError);
 
             return success;
