@@ -68,7 +68,6 @@ namespace Lordaren.Apps.JobScheduler
                     _logger.LogError("Echec {Status} suite à l'appel {instance}\nTitre : {Title}\n{Details}",
                         problem.Status, problem.Instance,
                         problem.Title, apiError.DetailledMessage);
-                    return;
                 });
                 if (logged)
                 {
@@ -154,7 +153,7 @@ namespace Lordaren.Apps.JobScheduler
 
             // With no job ever created, evaluation starts from this fixed UTC instant, so any past
             // occurrence makes the job due at once.
-            var cronFrom = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.FromHours(0));
+            var cronFrom = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
             if (info.LastCreatedJobDate != null)
             {
                 cronFrom = info.LastCreatedJobDate.Value;
@@ -214,9 +213,7 @@ namespace Lordaren.Apps.JobScheduler
             var apiClient = NewJwtApiClient();
 
             var request = new LoginRequest("JSCHEDULER", systemSettings.SysUserLogin, systemSettings.SysUserPassword);
-            var success = await apiClient.LogInAsync(_apiCallBuilder.Auth.Login(request), onError);
-
-            return success;
+            return await apiClient.LogInAsync(_apiCallBuilder.Auth.Login(request), onError);
         }
 
         /// <summary>
